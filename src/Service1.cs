@@ -11,6 +11,7 @@ namespace VPNCtrl
         private const string StartLockFilePath = @"C:\VPNApp\ctrl\start.lck";
         private const string StopLockFilePath = @"C:\VPNApp\ctrl\stop.lck";
         private readonly Timer timer;
+        private readonly object tickLock = new object();
         private StreamWriter logWriter;
         private IContainer components;
         public Service1()
@@ -30,15 +31,22 @@ namespace VPNCtrl
 
         protected override void OnStop()
         {
-            timer.Stop();
-            Log($"Service '{SERVICE_NAME}' stopped.");
-            logWriter.Close();
+            lock (tickLock)
+            {
+                timer.Stop();
+                Log($"Service '{SERVICE_NAME}' stopped.");
+                logWriter.Close();
+            }
             base.OnStop();
         }
         private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             // Check for new files
-            CheckForNewFiles();
+            lock (tickLock)
+            {
+                if (timer.Enabled)
+                    CheckForNewFiles();
+            }
         }
 
         private void CheckForNewFiles()
